@@ -1,0 +1,739 @@
+using System;
+using System.Reflection;
+
+public partial class ArithmeticEvaluator
+{
+    private sealed partial class DoubleResult : EmptyValue
+    {
+        /// <summary>
+        /// Every integer cast is checked, so NaN, infinities or values outside the target range
+        /// throw OverflowException instead of wrapping. Fractions are truncated toward zero before
+        /// the range test, so 3.9 gives 3 and -1.5 gives -1. Type codes not listed here, such as
+        /// Single, Boolean or Char, throw ArgumentException.
+        /// </summary>
+        public override object ConvertTo(Type a, bool b)
+        {
+            // IntPtr(long) throws OverflowException in a 32-bit process when the value is outside
+            // the int range.
+            if(a==typeof(IntPtr))return new IntPtr(checked((long)doubleValue));
+            if(a==typeof(UIntPtr))return new UIntPtr(checked((ulong)doubleValue));
+            switch(Type.GetTypeCode(a))
+            {
+                // When b is set, the value must first fit a uint, so negatives throw even where
+                // sbyte could hold them. With b, -1.0 throws; without b it gives -1. 200.0 throws
+                // either way.
+                case TypeCode.SByte:return b?checked((sbyte)(uint)doubleValue):checked((sbyte)doubleValue);
+                case TypeCode.Byte:return checked((byte)doubleValue);
+                case TypeCode.Int16:return b?checked((short)(uint)doubleValue):checked((short)doubleValue);
+                case TypeCode.UInt16:return checked((ushort)doubleValue);
+                case TypeCode.Int32:return checked((int)doubleValue);
+                case TypeCode.UInt32:return checked((uint)doubleValue);
+                case TypeCode.Int64:return checked((long)doubleValue);
+                case TypeCode.UInt64:return checked((ulong)doubleValue);
+                case TypeCode.Double:return doubleValue;
+            }
+            throw new ArgumentException();
+        }
+    }
+    private sealed partial class StringNode : EmptyValue
+    {
+        private string text;
+        public override Type GetSystemType()
+        {
+            return typeof(string);
+        }
+        public override TypeCode GetTypeCode()
+        {
+            // Reports Object even though the system type is string.
+            return TypeCode.Object;
+        }
+        public override Operand Clone()
+        {
+            return new StringNode(text);
+        }
+        public override object GetValue()
+        {
+            return text;
+        }
+        public override void SetValue(object a)
+        {
+            // Null stays null. Any other object is stored as its Convert.ToString text.
+            text=a==null?null:Convert.ToString(a);
+        }
+        public override bool ToBoolean()
+        {
+            // Any non-null text counts as true.
+            return text!=null;
+        }
+        public override string ToString()
+        {
+            return text;
+        }
+    }
+    private sealed partial class Int16Value : Operand
+    {
+        private short int16Value;
+        public override Type GetSystemType()
+        {
+            return typeof(short);
+        }
+        public override Operand Clone()
+        {
+            return new Int16Value(int16Value);
+        }
+        public override object GetValue()
+        {
+            return int16Value;
+        }
+        public override void SetValue(object a)
+        {
+            int16Value=Convert.ToInt16(a);
+        }
+        public override EmptyValue ToStackValue()
+        {
+            // Sign-extends onto the stack, so -1 stays -1.
+            return new Int32Value(ToInt32());
+        }
+        public override sbyte ToSByte()
+        {
+            return (sbyte)int16Value;
+        }
+        public override byte ToByte()
+        {
+            // Keeps the low 8 bits, so -1 becomes 255.
+            return (byte)int16Value;
+        }
+        public override short ToInt16()
+        {
+            return int16Value;
+        }
+        public override ushort ToUInt16()
+        {
+            return (ushort)int16Value;
+        }
+        public override int ToInt32()
+        {
+            return int16Value;
+        }
+        public override uint ToUInt32()
+        {
+            // Sign-extends and then reinterprets, so -1 becomes 4294967295.
+            return (uint)int16Value;
+        }
+    }
+    private sealed class UInt16Value : Operand
+    {
+        private ushort uint16Value;
+        public UInt16Value(ushort a)
+        {
+            uint16Value=a;
+        }
+        public override Type GetSystemType()
+        {
+            return typeof(ushort);
+        }
+        public override Operand Clone()
+        {
+            return new UInt16Value(uint16Value);
+        }
+        public override object GetValue()
+        {
+            return uint16Value;
+        }
+        public override void SetValue(object a)
+        {
+            uint16Value=Convert.ToUInt16(a);
+        }
+        public override EmptyValue ToStackValue()
+        {
+            // Zero-extends onto the stack, so 65535 stays 65535.
+            return new Int32Value(ToInt32());
+        }
+        public override sbyte ToSByte()
+        {
+            return (sbyte)uint16Value;
+        }
+        public override byte ToByte()
+        {
+            return (byte)uint16Value;
+        }
+        public override short ToInt16()
+        {
+            // The unchecked cast reinterprets the bits, so 65535 becomes -1.
+            return (short)uint16Value;
+        }
+        public override ushort ToUInt16()
+        {
+            return uint16Value;
+        }
+        public override int ToInt32()
+        {
+            return uint16Value;
+        }
+        public override uint ToUInt32()
+        {
+            return uint16Value;
+        }
+    }
+    private sealed class BooleanValue : Operand
+    {
+        private bool flag;
+        public BooleanValue(bool a)
+        {
+            flag=a;
+        }
+        public override Type GetSystemType()
+        {
+            return typeof(bool);
+        }
+        public override Operand Clone()
+        {
+            return new BooleanValue(flag);
+        }
+        public override object GetValue()
+        {
+            return flag;
+        }
+        public override void SetValue(object a)
+        {
+            // Nonzero numbers become true. Text must parse as a Boolean, or Convert throws.
+            flag=Convert.ToBoolean(a);
+        }
+        public override EmptyValue ToStackValue()
+        {
+            return new Int32Value(ToInt32());
+        }
+        public override int ToInt32()
+        {
+            // true maps to 1 and false to 0, and ToStackValue pushes this result.
+            return flag?1:0;
+        }
+    }
+    private sealed partial class CharValue : Operand
+    {
+        private char charValue;
+        public override Type GetSystemType()
+        {
+            return typeof(char);
+        }
+        public override Operand Clone()
+        {
+            return new CharValue(charValue);
+        }
+        public override object GetValue()
+        {
+            return charValue;
+        }
+        public override void SetValue(object a)
+        {
+            charValue=Convert.ToChar(a);
+        }
+        public override EmptyValue ToStackValue()
+        {
+            return new Int32Value(ToInt32());
+        }
+        public override sbyte ToSByte()
+        {
+            return (sbyte)charValue;
+        }
+        public override byte ToByte()
+        {
+            return (byte)charValue;
+        }
+        public override short ToInt16()
+        {
+            return (short)charValue;
+        }
+        public override ushort ToUInt16()
+        {
+            return charValue;
+        }
+        public override int ToInt32()
+        {
+            return charValue;
+        }
+        public override uint ToUInt32()
+        {
+            return charValue;
+        }
+    }
+    private sealed class ByteValue : Operand
+    {
+        private byte byteValue;
+        public ByteValue(byte a)
+        {
+            byteValue=a;
+        }
+        public override Type GetSystemType()
+        {
+            return typeof(byte);
+        }
+        public override Operand Clone()
+        {
+            return new ByteValue(byteValue);
+        }
+        public override object GetValue()
+        {
+            return byteValue;
+        }
+        public override void SetValue(object a)
+        {
+            byteValue=Convert.ToByte(a);
+        }
+        public override EmptyValue ToStackValue()
+        {
+            return new Int32Value(ToInt32());
+        }
+        public override sbyte ToSByte()
+        {
+            return (sbyte)byteValue;
+        }
+        public override byte ToByte()
+        {
+            return byteValue;
+        }
+        public override short ToInt16()
+        {
+            return byteValue;
+        }
+        public override ushort ToUInt16()
+        {
+            return byteValue;
+        }
+        public override int ToInt32()
+        {
+            return byteValue;
+        }
+        public override uint ToUInt32()
+        {
+            return byteValue;
+        }
+    }
+    private sealed partial class SByteValue : Operand
+    {
+        private sbyte sbyteValue;
+        public override Type GetSystemType()
+        {
+            return typeof(sbyte);
+        }
+        public override Operand Clone()
+        {
+            return new SByteValue(sbyteValue);
+        }
+        public override object GetValue()
+        {
+            return sbyteValue;
+        }
+        public override void SetValue(object a)
+        {
+            sbyteValue=Convert.ToSByte(a);
+        }
+        public override EmptyValue ToStackValue()
+        {
+            return new Int32Value(ToInt32());
+        }
+        public override sbyte ToSByte()
+        {
+            return sbyteValue;
+        }
+        public override byte ToByte()
+        {
+            // Reinterprets the bits, so -1 becomes 255.
+            return (byte)sbyteValue;
+        }
+        public override short ToInt16()
+        {
+            return sbyteValue;
+        }
+        public override ushort ToUInt16()
+        {
+            return (ushort)sbyteValue;
+        }
+        public override int ToInt32()
+        {
+            return sbyteValue;
+        }
+        public override uint ToUInt32()
+        {
+            // Sign-extends and then reinterprets, so -1 becomes 4294967295.
+            return (uint)sbyteValue;
+        }
+    }
+    private sealed partial class UInt32Value : Operand
+    {
+        private uint uint32Value;
+        public override Type GetSystemType()
+        {
+            return typeof(uint);
+        }
+        public override Operand Clone()
+        {
+            return new UInt32Value(uint32Value);
+        }
+        public override object GetValue()
+        {
+            return uint32Value;
+        }
+        public override void SetValue(object a)
+        {
+            uint32Value=Convert.ToUInt32(a);
+        }
+        public override EmptyValue ToStackValue()
+        {
+            // Values above int.MaxValue wrap, so 4294967295 goes onto the stack as -1.
+            return new Int32Value(ToInt32());
+        }
+        public override sbyte ToSByte()
+        {
+            return (sbyte)uint32Value;
+        }
+        public override byte ToByte()
+        {
+            return (byte)uint32Value;
+        }
+        public override short ToInt16()
+        {
+            return (short)uint32Value;
+        }
+        public override ushort ToUInt16()
+        {
+            return (ushort)uint32Value;
+        }
+        public override int ToInt32()
+        {
+            return (int)uint32Value;
+        }
+        public override uint ToUInt32()
+        {
+            return uint32Value;
+        }
+    }
+    private sealed partial class UInt64Value : Operand
+    {
+        private ulong uint64Value;
+        public override Type GetSystemType()
+        {
+            return typeof(ulong);
+        }
+        public override Operand Clone()
+        {
+            return new UInt64Value(uint64Value);
+        }
+        public override object GetValue()
+        {
+            return uint64Value;
+        }
+        public override void SetValue(object a)
+        {
+            uint64Value=Convert.ToUInt64(a);
+        }
+        public override EmptyValue ToStackValue()
+        {
+            // ulong values above long.MaxValue reach the stack as negative longs. For example,
+            // 18446744073709551615 becomes -1.
+            return new Int64Value(ToInt642());
+        }
+        public override sbyte ToSByte()
+        {
+            return (sbyte)uint64Value;
+        }
+        public override byte ToByte()
+        {
+            return (byte)uint64Value;
+        }
+        public override short ToInt16()
+        {
+            return (short)uint64Value;
+        }
+        public override ushort ToUInt16()
+        {
+            return (ushort)uint64Value;
+        }
+        public override int ToInt32()
+        {
+            return (int)uint64Value;
+        }
+        public override uint ToUInt32()
+        {
+            return (uint)uint64Value;
+        }
+        public override long ToInt642()
+        {
+            return (long)uint64Value;
+        }
+        public override ulong ToUInt64()
+        {
+            return uint64Value;
+        }
+    }
+    private sealed class ObjectValue : EmptyValue
+    {
+        private object item;
+        public ObjectValue(object a)
+        {
+            item=a;
+        }
+        public override Type GetSystemType()
+        {
+            return typeof(object);
+        }
+        public override TypeCode GetTypeCode()
+        {
+            return TypeCode.Object;
+        }
+        public override Operand Clone()
+        {
+            // The copy refers to the same object, not a duplicate.
+            return new ObjectValue(item);
+        }
+        public override object GetValue()
+        {
+            return item;
+        }
+        public override void SetValue(object a)
+        {
+            item=a;
+        }
+        public override bool ToBoolean()
+        {
+            return item!=null;
+        }
+    }
+    private sealed partial class ManagedPointer : EmptyValue
+    {
+        private object boxedValue;
+        private Type valueType;
+        private static unsafe Operand WrapNativeValue(object a)
+        {
+            // A null input stands for the zero address. Any other value must be a boxed
+            // System.Reflection.Pointer, or Pointer.Unbox throws.
+            IntPtr b=a==null?IntPtr.Zero:new IntPtr(Pointer.Unbox(a));
+            // The holder width follows the process pointer size: 4-byte pointers use Int32Value,
+            // 8-byte pointers use Int64Value.
+            return IntPtr.Size==4?(Operand)new Int32Value(b.ToInt32()):new Int64Value(b.ToInt64());
+        }
+        public override Type GetSystemType()
+        {
+            return valueType;
+        }
+        public override TypeCode GetTypeCode()
+        {
+            // Reports an unsigned code of pointer width, although the holder in innerValue is a
+            // signed integer of the same width.
+            return IntPtr.Size==4?TypeCode.UInt32:TypeCode.UInt64;
+        }
+        public override Operand Clone()
+        {
+            return new ManagedPointer(boxedValue,valueType);
+        }
+        public override object GetValue()
+        {
+            return boxedValue;
+        }
+        public override void SetValue(object a)
+        {
+            boxedValue=a;
+            // innerValue is rebuilt on every write so the numeric conversions below keep matching
+            // boxedValue. Assigning boxedValue alone would leave them reading the old address.
+            innerValue=WrapNativeValue(a);
+        }
+        public override bool ToBoolean()
+        {
+            return boxedValue!=null;
+        }
+        public override sbyte ToSByte()
+        {
+            return innerValue.ToSByte();
+        }
+        public override short ToInt16()
+        {
+            return innerValue.ToInt16();
+        }
+        public override int ToInt32()
+        {
+            return innerValue.ToInt32();
+        }
+        public override long ToInt642()
+        {
+            return innerValue.ToInt642();
+        }
+        public override byte ToByte()
+        {
+            return innerValue.ToByte();
+        }
+        public override ushort ToUInt16()
+        {
+            return innerValue.ToUInt16();
+        }
+        public override uint ToUInt32()
+        {
+            return innerValue.ToUInt32();
+        }
+        public override ulong ToUInt64()
+        {
+            return innerValue.ToUInt64();
+        }
+        public override float ToSingle()
+        {
+            return innerValue.ToSingle();
+        }
+        public override double ToDouble()
+        {
+            return innerValue.ToDouble();
+        }
+        public override IntPtr ToIntPtr()
+        {
+            return innerValue.ToIntPtr();
+        }
+        public override UIntPtr ToUIntPtr()
+        {
+            return innerValue.ToUIntPtr();
+        }
+        public override unsafe void* ToPointer2()
+        {
+            // Reads the address straight from boxedValue rather than through innerValue.
+            return Pointer.Unbox(boxedValue);
+        }
+        public override object ConvertTo(Type a, bool b)
+        {
+            return innerValue.ConvertTo(a,b);
+        }
+        private Operand innerValue;
+    }
+    private sealed partial class HandleValue : EmptyValue
+    {
+        private object value;
+        public override Type GetSystemType()
+        {
+            // Reports the ValueType base type rather than the type of the held value.
+            return typeof(ValueType);
+        }
+        public override Operand Clone()
+        {
+            return new HandleValue(value);
+        }
+        public override object GetValue()
+        {
+            return value;
+        }
+        public override void SetValue(object a)
+        {
+            // Accepts only null or a boxed value type. A reference-type argument throws
+            // ArgumentException and leaves the old value in place.
+            if(a!=null&&!(a is ValueType))throw new ArgumentException();
+            value=a;
+        }
+    }
+    private sealed class ArrayValue : EmptyValue
+    {
+        private Array array;
+        public ArrayValue(Array a)
+        {
+            array=a;
+        }
+        public override Type GetSystemType()
+        {
+            return typeof(Array);
+        }
+        public override Operand Clone()
+        {
+            // The copy refers to the same array, so element writes through either copy are seen by
+            // both.
+            return new ArrayValue(array);
+        }
+        public override object GetValue()
+        {
+            return array;
+        }
+        public override void SetValue(object a)
+        {
+            // null is accepted. Any other non-array throws InvalidCastException.
+            array=(Array)a;
+        }
+        public override bool ToBoolean()
+        {
+            return array!=null;
+        }
+    }
+    private abstract class MemberAccessor : EmptyValue
+    {
+        /// <summary>
+        /// Every member accessor reports a value, whatever it currently holds.
+        /// </summary>
+        public override bool HasValue()
+        {
+            return true;
+        }
+    }
+    private sealed class BoxedValue : MemberAccessor
+    {
+        private Operand wrappedValue;
+        public BoxedValue(Operand a)
+        {
+            wrappedValue=a;
+        }
+        public override Type GetSystemType()
+        {
+            return wrappedValue.GetSystemType();
+        }
+        public override Operand Clone()
+        {
+            // The copy shares the same wrapped operand, so a write through either copy changes
+            // both.
+            return new BoxedValue(wrappedValue);
+        }
+        public override object GetValue()
+        {
+            return wrappedValue.GetValue();
+        }
+        public override void SetValue(object a)
+        {
+            wrappedValue.SetValue(a);
+        }
+        public override bool ToBoolean()
+        {
+            // True whenever a wrapped operand exists, independent of the value it holds.
+            return wrappedValue!=null;
+        }
+    }
+    private sealed partial class NodePair : MemberAccessor
+    {
+        private Operand first;
+        private Operand second;
+        public override Type GetSystemType()
+        {
+            return first.GetSystemType();
+        }
+        public override Operand Clone()
+        {
+            // Both pairs share first and second, so writes through a copy reach the same operands.
+            return new NodePair(first,second);
+        }
+        public override object GetValue()
+        {
+            return first.GetValue();
+        }
+        public override void SetValue(object a)
+        {
+            // first converts the input before second is written, so second receives the converted
+            // value. If first holds a short, 3.7 becomes 4 in both.
+            first.SetValue(a);
+            second.SetValue(first.GetValue());
+        }
+        public override bool ToBoolean()
+        {
+            // Tests only that first exists, not the value it holds.
+            return first!=null;
+        }
+    }
+    private sealed partial class FieldValue : MemberAccessor
+    {
+        private FieldInfo fieldInfo;
+        private object target;
+        public override Type GetSystemType()
+        {
+            // Reports the field's declared type, not the runtime type of its current value.
+            return fieldInfo.FieldType;
+        }
+    }
+}
