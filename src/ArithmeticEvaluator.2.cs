@@ -4,6 +4,39 @@ public partial class ArithmeticEvaluator
 {
     private sealed partial class Int32Value : EmptyValue
     {
+        private Int32 intValue;
+
+        public Int32Value(Int32 value)
+        {
+            this.intValue = value;
+        }
+
+        public override Type GetSystemType() { return typeof(Int32); }
+        public override TypeCode GetTypeCode() { return TypeCode.Int32; }
+
+        /// <summary>
+        /// Under the default unchecked context the cast keeps the 32-bit pattern, so -1 becomes
+        /// UInt32.MaxValue.
+        /// </summary>
+        public override Operand Unwrap() { return new UInt32Value((UInt32)this.intValue); }
+        public override Operand Clone() { return new Int32Value(this.intValue); }
+        public override Object GetValue() { return this.intValue; }
+        public override void SetValue(Object value) { this.intValue = Convert.ToInt32(value); }
+        public override bool ToBoolean() { return this.intValue != 0; }
+        public override Char ToChar() { return (Char)this.intValue; }
+        public override Byte ToByte() { return (Byte)this.intValue; }
+        public override SByte ToSByte() { return (SByte)this.intValue; }
+        public override Int16 ToInt16() { return (Int16)this.intValue; }
+        public override Int32 ToInt32() { return this.intValue; }
+        public override Int64 ToInt642() { return this.intValue; }
+        public override UInt16 ToUInt16() { return (UInt16)this.intValue; }
+        public override UInt32 ToUInt32() { return (UInt32)this.intValue; }
+        public override UInt64 ToUInt64() { return (UInt64)this.intValue; }
+        public override Single ToSingle() { return this.intValue; }
+        public override Double ToDouble() { return this.intValue; }
+        public override IntPtr ToIntPtr() { return new IntPtr(this.intValue); }
+        public override UIntPtr ToUIntPtr() { return new UIntPtr((UInt32)this.intValue); }
+
         /// <summary>
         /// Range-checked conversion; with isUnsigned the stored 32 bits are read as a UInt32 before
         /// converting.
@@ -275,6 +308,11 @@ public partial class ArithmeticEvaluator
     {
         private Single floatValue;
 
+        public Float32Value(Single value)
+        {
+            this.floatValue = value;
+        }
+
         public override Type GetSystemType() { return typeof(Single); }
         public override TypeCode GetTypeCode() { return TypeCode.Single; }
 
@@ -383,6 +421,11 @@ public partial class ArithmeticEvaluator
     private sealed partial class DoubleResult : EmptyValue
     {
         private Double doubleValue;
+
+        public DoubleResult(Double value)
+        {
+            this.doubleValue = value;
+        }
 
         public override Type GetSystemType() { return typeof(Double); }
         public override TypeCode GetTypeCode() { return TypeCode.Double; }

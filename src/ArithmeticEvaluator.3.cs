@@ -38,6 +38,10 @@ public partial class ArithmeticEvaluator
     private sealed partial class StringNode : EmptyValue
     {
         private string text;
+        public StringNode(string a)
+        {
+            text=a;
+        }
         public override Type GetSystemType()
         {
             return typeof(string);
@@ -73,6 +77,10 @@ public partial class ArithmeticEvaluator
     private sealed partial class Int16Value : Operand
     {
         private short int16Value;
+        public Int16Value(short a)
+        {
+            int16Value=a;
+        }
         public override Type GetSystemType()
         {
             return typeof(short);
@@ -212,6 +220,10 @@ public partial class ArithmeticEvaluator
     private sealed partial class CharValue : Operand
     {
         private char charValue;
+        public CharValue(char a)
+        {
+            charValue=a;
+        }
         public override Type GetSystemType()
         {
             return typeof(char);
@@ -312,6 +324,10 @@ public partial class ArithmeticEvaluator
     private sealed partial class SByteValue : Operand
     {
         private sbyte sbyteValue;
+        public SByteValue(sbyte a)
+        {
+            sbyteValue=a;
+        }
         public override Type GetSystemType()
         {
             return typeof(sbyte);
@@ -362,6 +378,10 @@ public partial class ArithmeticEvaluator
     private sealed partial class UInt32Value : Operand
     {
         private uint uint32Value;
+        public UInt32Value(uint a)
+        {
+            uint32Value=a;
+        }
         public override Type GetSystemType()
         {
             return typeof(uint);
@@ -411,6 +431,10 @@ public partial class ArithmeticEvaluator
     private sealed partial class UInt64Value : Operand
     {
         private ulong uint64Value;
+        public UInt64Value(ulong a)
+        {
+            uint64Value=a;
+        }
         public override Type GetSystemType()
         {
             return typeof(ulong);
@@ -503,6 +527,11 @@ public partial class ArithmeticEvaluator
     {
         private object boxedValue;
         private Type valueType;
+        public ManagedPointer(object a,Type b)
+        {
+            valueType=b;
+            SetValue(a);
+        }
         private static unsafe Operand WrapNativeValue(object a)
         {
             // A null input stands for the zero address. Any other value must be a boxed
@@ -603,6 +632,10 @@ public partial class ArithmeticEvaluator
     private sealed partial class HandleValue : EmptyValue
     {
         private object value;
+        public HandleValue(object a)
+        {
+            value=a;
+        }
         public override Type GetSystemType()
         {
             // Reports the ValueType base type rather than the type of the held value.
@@ -700,6 +733,11 @@ public partial class ArithmeticEvaluator
     {
         private Operand first;
         private Operand second;
+        public NodePair(Operand a,Operand b)
+        {
+            first=a;
+            second=b;
+        }
         public override Type GetSystemType()
         {
             return first.GetSystemType();
@@ -730,6 +768,23 @@ public partial class ArithmeticEvaluator
     {
         private FieldInfo fieldInfo;
         private object target;
+        public FieldValue(FieldInfo a,object b)
+        {
+            fieldInfo=a;
+            target=b;
+        }
+        public override Operand Clone()
+        {
+            return new FieldValue(fieldInfo,target);
+        }
+        public override object GetValue()
+        {
+            return fieldInfo.GetValue(target);
+        }
+        public override void SetValue(object a)
+        {
+            fieldInfo.SetValue(target,a);
+        }
         public override Type GetSystemType()
         {
             // Reports the field's declared type, not the runtime type of its current value.

@@ -1,8 +1,79 @@
 using System;
 using System.Reflection;
+using System.Reflection.Emit;
 
+/// <summary>
+/// Evaluates CIL arithmetic (sub, mul, div, rem and their .ovf/.un forms) and checked conversions
+/// (conv.ovf.*[.un]) on values as they stand on the evaluation stack.
+/// </summary>
 public partial class ArithmeticEvaluator
 {
+    /// <summary>
+    /// Applies one arithmetic opcode to two values and returns the result's value. Small types are
+    /// widened onto the stack first; an opcode without a case throws InvalidOperationException.
+    /// </summary>
+    public object Evaluate(OpCode opCode, object left, object right)
+    {
+        Operand leftOperand = CreateOperand(left).ToStackValue();
+        Operand rightOperand = CreateOperand(right).ToStackValue();
+        Operand result;
+        if (opCode == OpCodes.Sub || opCode == OpCodes.Sub_Ovf || opCode == OpCodes.Sub_Ovf_Un)
+            result = Subtract(leftOperand, rightOperand, opCode != OpCodes.Sub, opCode == OpCodes.Sub_Ovf_Un);
+        else if (opCode == OpCodes.Mul || opCode == OpCodes.Mul_Ovf || opCode == OpCodes.Mul_Ovf_Un)
+            result = Multiply(leftOperand, rightOperand, opCode != OpCodes.Mul, opCode == OpCodes.Mul_Ovf_Un);
+        else if (opCode == OpCodes.Div || opCode == OpCodes.Div_Un)
+            result = Divide(leftOperand, rightOperand, opCode == OpCodes.Div_Un);
+        else if (opCode == OpCodes.Rem || opCode == OpCodes.Rem_Un)
+            result = Modulo(leftOperand, rightOperand, opCode == OpCodes.Rem_Un);
+        else
+            throw new InvalidOperationException();
+        return result.GetValue();
+    }
+
+    /// <summary>
+    /// Checked conversion of a value, once on the stack, to targetType, as conv.ovf.* does, or
+    /// conv.ovf.*.un when isUnsigned is set.
+    /// </summary>
+    public object ConvertTo(object value, Type targetType, bool isUnsigned)
+    {
+        return CreateOperand(value).ToStackValue().ConvertTo(targetType, isUnsigned);
+    }
+
+    private static unsafe Operand CreateOperand(object value)
+    {
+        switch (value)
+        {
+            case int intValue: return new Int32Value(intValue);
+            case long longValue: return new Int64Value(longValue);
+            case float floatValue: return new Float32Value(floatValue);
+            case double doubleValue: return new DoubleResult(doubleValue);
+            case short shortValue: return new Int16Value(shortValue);
+            case ushort ushortValue: return new UInt16Value(ushortValue);
+            case bool boolValue: return new BooleanValue(boolValue);
+            case char charValue: return new CharValue(charValue);
+            case byte byteValue: return new ByteValue(byteValue);
+            case sbyte sbyteValue: return new SByteValue(sbyteValue);
+            case uint uintValue: return new UInt32Value(uintValue);
+            case ulong ulongValue: return new UInt64Value(ulongValue);
+            case string text: return new StringNode(text);
+            case Array array: return new ArrayValue(array);
+            case Pointer: return new ManagedPointer(value, typeof(void*));
+            case ValueType: return new HandleValue(value);
+        }
+        return new ObjectValue(value);
+    }
+
+    /// <summary>
+    /// The higher of the two type codes: int32 with int64 gives Int64, anything with double gives
+    /// Double, and a pointer (UInt32 or UInt64) with an integer gives the pointer's code.
+    /// </summary>
+    private static TypeCode PromoteTypeCode(Operand left, Operand right)
+    {
+        TypeCode leftCode = left.GetTypeCode();
+        TypeCode rightCode = right.GetTypeCode();
+        return leftCode > rightCode ? leftCode : rightCode;
+    }
+
     /// <summary>
     /// Subtracts after promoting both operands to one type code. In the UInt32 and UInt64 cases one
     /// operand is cast to ManagedPointer, so those cases return a ManagedPointer.
@@ -274,5 +345,50 @@ public partial class ArithmeticEvaluator
                 }
         }
         throw new InvalidOperationException();
+    }
+
+    /// <summary>
+    /// A value as the evaluator sees it. Every conversion throws InvalidCastException unless the
+    /// class overrides it.
+    /// </summary>
+    private abstract class Operand
+    {
+        public abstract Type GetSystemType();
+        public abstract Operand Clone();
+        public abstract object GetValue();
+        public abstract void SetValue(object value);
+
+        /// <summary>
+        /// The value as it stands on the evaluation stack, with small types widened.
+        /// </summary>
+        public abstract EmptyValue ToStackValue();
+
+        public virtual TypeCode GetTypeCode() { return Type.GetTypeCode(GetSystemType()); }
+        public virtual Operand Unwrap() { return this; }
+        public virtual bool HasValue() { return GetValue() != null; }
+        public virtual bool ToBoolean() { throw new InvalidCastException(); }
+        public virtual char ToChar() { throw new InvalidCastException(); }
+        public virtual sbyte ToSByte() { throw new InvalidCastException(); }
+        public virtual byte ToByte() { throw new InvalidCastException(); }
+        public virtual short ToInt16() { throw new InvalidCastException(); }
+        public virtual ushort ToUInt16() { throw new InvalidCastException(); }
+        public virtual int ToInt32() { throw new InvalidCastException(); }
+        public virtual uint ToUInt32() { throw new InvalidCastException(); }
+        public virtual long ToInt642() { throw new InvalidCastException(); }
+        public virtual ulong ToUInt64() { throw new InvalidCastException(); }
+        public virtual float ToSingle() { throw new InvalidCastException(); }
+        public virtual double ToDouble() { throw new InvalidCastException(); }
+        public virtual IntPtr ToIntPtr() { throw new InvalidCastException(); }
+        public virtual UIntPtr ToUIntPtr() { throw new InvalidCastException(); }
+        public virtual unsafe void* ToPointer2() { throw new InvalidCastException(); }
+        public virtual object ConvertTo(Type targetType, bool isUnsigned) { throw new InvalidCastException(); }
+    }
+
+    /// <summary>
+    /// A value that is already in stack form.
+    /// </summary>
+    private abstract class EmptyValue : Operand
+    {
+        public override EmptyValue ToStackValue() { return this; }
     }
 }
