@@ -133,9 +133,9 @@ public partial class ArithmeticEvaluator
                         case TypeCode.UInt64:
 
                             if (isUnsigned == false)
-                                return checked((UInt32)this.intValue);
+                                return checked((UInt64)this.intValue);
                             else
-                                return (UInt32)this.intValue;
+                                return (UInt64)(UInt32)this.intValue;
 
                         case TypeCode.Double:
 
@@ -405,6 +405,10 @@ public partial class ArithmeticEvaluator
                         case TypeCode.UInt32:
 
                             return checked((UInt32)this.floatValue);
+
+                        case TypeCode.Int64:
+
+                            return checked((Int64)this.floatValue);
 
                         case TypeCode.UInt64:
 

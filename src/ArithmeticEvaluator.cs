@@ -237,10 +237,7 @@ public partial class ArithmeticEvaluator
                 {
                     float leftValue = (isUnsigned ? left.Unwrap() : left).ToSingle();
                     float rightValue = (isUnsigned ? right.Unwrap() : right).ToSingle();
-                    // The product is rounded to float precision before it is widened into a
-                    // DoubleResult.
-                    float product = leftValue * rightValue;
-                    return new DoubleResult(product);
+                    return new Float32Value(leftValue * rightValue);
                 }
             case TypeCode.Double:
                 {
@@ -312,9 +309,8 @@ public partial class ArithmeticEvaluator
 
     private Operand Modulo(Operand left, Operand right, bool isUnsigned)
     {
-        // The width comes from left alone, not from promotion, so right is read at left's width.
-        // Only Int32 and Int64 are accepted.
-        TypeCode typeCode = left.GetTypeCode();
+        // Both operands are promoted to one width, as in Subtract. Only Int32 and Int64 are accepted.
+        TypeCode typeCode = PromoteTypeCode(left, right);
         switch (typeCode)
         {
             case TypeCode.Int32:

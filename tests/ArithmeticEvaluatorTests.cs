@@ -39,6 +39,7 @@ public class ArithmeticEvaluatorTests
         Assert.Throws<OverflowException>(() => evaluator.Evaluate(OpCodes.Mul_Ovf_Un, -1, 2));
         Assert.Equal(12L, evaluator.Evaluate(OpCodes.Mul_Ovf, 3L, 4));
         Assert.Equal(10.0, evaluator.Evaluate(OpCodes.Mul, 2.5, 4.0));
+        Assert.Equal(3f, evaluator.Evaluate(OpCodes.Mul, 1.5f, 2f));
         Assert.Throws<InvalidOperationException>(() => evaluator.Evaluate(OpCodes.Mul, BoxPointer(1000), 2));
     }
 
@@ -59,6 +60,7 @@ public class ArithmeticEvaluatorTests
         Assert.Equal(-1, evaluator.Evaluate(OpCodes.Rem, -7, 3));
         Assert.Equal(5, evaluator.Evaluate(OpCodes.Rem_Un, -1, 10));
         Assert.Equal(5L, evaluator.Evaluate(OpCodes.Rem_Un, -1L, 10L));
+        Assert.Equal(5L, evaluator.Evaluate(OpCodes.Rem, 5, 4294967296L));
         Assert.Throws<DivideByZeroException>(() => evaluator.Evaluate(OpCodes.Rem, 7, 0));
         Assert.Throws<InvalidOperationException>(() => evaluator.Evaluate(OpCodes.Rem, 7.0, 2.0));
     }
@@ -70,10 +72,15 @@ public class ArithmeticEvaluatorTests
         Assert.Equal((byte)200, evaluator.ConvertTo(200, typeof(byte), false));
         Assert.Equal(4294967295u, evaluator.ConvertTo(-1, typeof(uint), true));
         Assert.Throws<OverflowException>(() => evaluator.ConvertTo(-1, typeof(uint), false));
+        Assert.Equal(5UL, evaluator.ConvertTo(5, typeof(ulong), false));
+        Assert.Equal(4294967295UL, evaluator.ConvertTo(-1, typeof(ulong), true));
+        Assert.Throws<OverflowException>(() => evaluator.ConvertTo(-1, typeof(ulong), false));
         Assert.Throws<OverflowException>(() => evaluator.ConvertTo(-1L, typeof(long), true));
         Assert.Equal(3, evaluator.ConvertTo(3.9, typeof(int), false));
         Assert.Throws<OverflowException>(() => evaluator.ConvertTo(double.NaN, typeof(int), false));
         Assert.Throws<OverflowException>(() => evaluator.ConvertTo(-1f, typeof(byte), false));
+        Assert.Equal(3L, evaluator.ConvertTo(3.5f, typeof(long), false));
+        Assert.Throws<OverflowException>(() => evaluator.ConvertTo(1e30f, typeof(long), false));
         Assert.Throws<ArgumentException>(() => evaluator.ConvertTo(1, typeof(decimal), false));
         Assert.Throws<InvalidCastException>(() => evaluator.ConvertTo("1", typeof(int), false));
     }
