@@ -455,7 +455,7 @@ public partial class ArithmeticEvaluator
         {
             // ulong values above long.MaxValue reach the stack as negative longs. For example,
             // 18446744073709551615 becomes -1.
-            return new Int64Value(ToInt642());
+            return new Int64Value(ToInt64());
         }
         public override sbyte ToSByte()
         {
@@ -481,7 +481,7 @@ public partial class ArithmeticEvaluator
         {
             return (uint)uint64Value;
         }
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return (long)uint64Value;
         }
@@ -582,9 +582,9 @@ public partial class ArithmeticEvaluator
         {
             return innerValue.ToInt32();
         }
-        public override long ToInt642()
+        public override long ToInt64()
         {
-            return innerValue.ToInt642();
+            return innerValue.ToInt64();
         }
         public override byte ToByte()
         {
@@ -618,7 +618,7 @@ public partial class ArithmeticEvaluator
         {
             return innerValue.ToUIntPtr();
         }
-        public override unsafe void* ToPointer2()
+        public override unsafe void* ToPointer()
         {
             // Reads the address straight from boxedValue rather than through innerValue.
             return Pointer.Unbox(boxedValue);

@@ -28,7 +28,7 @@ public partial class ArithmeticEvaluator
         public override SByte ToSByte() { return (SByte)this.intValue; }
         public override Int16 ToInt16() { return (Int16)this.intValue; }
         public override Int32 ToInt32() { return this.intValue; }
-        public override Int64 ToInt642() { return this.intValue; }
+        public override Int64 ToInt64() { return this.intValue; }
         public override UInt16 ToUInt16() { return (UInt16)this.intValue; }
         public override UInt32 ToUInt32() { return (UInt32)this.intValue; }
         public override UInt64 ToUInt64() { return (UInt64)this.intValue; }
@@ -184,7 +184,7 @@ public partial class ArithmeticEvaluator
         public override SByte ToSByte() { return (SByte)this.longValue; }
         public override Int16 ToInt16() { return (Int16)this.longValue; }
         public override Int32 ToInt32() { return (Int32)this.longValue; }
-        public override Int64 ToInt642() { return this.longValue; }
+        public override Int64 ToInt64() { return this.longValue; }
         public override UInt16 ToUInt16() { return (UInt16)this.longValue; }
         public override UInt32 ToUInt32() { return (UInt32)this.longValue; }
         public override UInt64 ToUInt64() { return (UInt64)this.longValue; }
@@ -326,7 +326,7 @@ public partial class ArithmeticEvaluator
         public override SByte ToSByte() { return (SByte)this.floatValue; }
         public override Int16 ToInt16() { return (Int16)this.floatValue; }
         public override Int32 ToInt32() { return (Int32)this.floatValue; }
-        public override Int64 ToInt642() { return (Int64)this.floatValue; }
+        public override Int64 ToInt64() { return (Int64)this.floatValue; }
         /// <summary>
         /// The float is first brought to a UInt16 number and only then taken as a Char; 65.9f gives
         /// 'A'.
@@ -445,7 +445,7 @@ public partial class ArithmeticEvaluator
         public override SByte ToSByte() { return (SByte)this.doubleValue; }
         public override Int16 ToInt16() { return (Int16)this.doubleValue; }
         public override Int32 ToInt32() { return (Int32)this.doubleValue; }
-        public override Int64 ToInt642() { return (Int64)this.doubleValue; }
+        public override Int64 ToInt64() { return (Int64)this.doubleValue; }
         public override Char ToChar() { return (Char)(UInt16)this.doubleValue; }
         public override Byte ToByte() { return (Byte)this.doubleValue; }
         public override UInt16 ToUInt16() { return (UInt16)this.doubleValue; }

@@ -145,8 +145,8 @@ public partial class ArithmeticEvaluator
                     }
                     else
                     {
-                        long leftValue = left.ToInt642();
-                        long rightValue = right.ToInt642();
+                        long leftValue = left.ToInt64();
+                        long rightValue = right.ToInt64();
                         result = checkOverflow ? checked(leftValue - rightValue) : leftValue - rightValue;
                     }
                     return new Int64Value(result);
@@ -162,8 +162,8 @@ public partial class ArithmeticEvaluator
                     }
                     else
                     {
-                        long leftValue = left.ToInt642();
-                        long rightValue = right.ToInt642();
+                        long leftValue = left.ToInt64();
+                        long rightValue = right.ToInt64();
                         offset = checkOverflow ? checked(leftValue - rightValue) : leftValue - rightValue;
                     }
                     ManagedPointer pointer = left.GetTypeCode() != typeCode ? (ManagedPointer)right : (ManagedPointer)left;
@@ -227,8 +227,8 @@ public partial class ArithmeticEvaluator
                     }
                     else
                     {
-                        long leftValue = left.ToInt642();
-                        long rightValue = right.ToInt642();
+                        long leftValue = left.ToInt64();
+                        long rightValue = right.ToInt64();
                         result = checkOverflow ? checked(leftValue * rightValue) : leftValue * rightValue;
                     }
                     return new Int64Value(result);
@@ -285,8 +285,8 @@ public partial class ArithmeticEvaluator
                     }
                     else
                     {
-                        long leftValue = left.ToInt642();
-                        long rightValue = right.ToInt642();
+                        long leftValue = left.ToInt64();
+                        long rightValue = right.ToInt64();
                         result = leftValue / rightValue;
                     }
                     return new Int64Value(result);
@@ -335,8 +335,8 @@ public partial class ArithmeticEvaluator
                         ulong rightValue = right.ToUInt64();
                         return new Int64Value((long)(leftValue % rightValue));
                     }
-                    long signedLeft = left.ToInt642();
-                    long signedRight = right.ToInt642();
+                    long signedLeft = left.ToInt64();
+                    long signedRight = right.ToInt64();
                     return new Int64Value(signedLeft % signedRight);
                 }
         }
@@ -370,13 +370,13 @@ public partial class ArithmeticEvaluator
         public virtual ushort ToUInt16() { throw new InvalidCastException(); }
         public virtual int ToInt32() { throw new InvalidCastException(); }
         public virtual uint ToUInt32() { throw new InvalidCastException(); }
-        public virtual long ToInt642() { throw new InvalidCastException(); }
+        public virtual long ToInt64() { throw new InvalidCastException(); }
         public virtual ulong ToUInt64() { throw new InvalidCastException(); }
         public virtual float ToSingle() { throw new InvalidCastException(); }
         public virtual double ToDouble() { throw new InvalidCastException(); }
         public virtual IntPtr ToIntPtr() { throw new InvalidCastException(); }
         public virtual UIntPtr ToUIntPtr() { throw new InvalidCastException(); }
-        public virtual unsafe void* ToPointer2() { throw new InvalidCastException(); }
+        public virtual unsafe void* ToPointer() { throw new InvalidCastException(); }
         public virtual object ConvertTo(Type targetType, bool isUnsigned) { throw new InvalidCastException(); }
     }
 
