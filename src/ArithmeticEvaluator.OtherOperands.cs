@@ -3,7 +3,7 @@ using System.Reflection;
 
 public partial class ArithmeticEvaluator
 {
-    private sealed partial class DoubleResult : EmptyValue
+    private sealed partial class DoubleValue : StackValue
     {
         /// <summary>
         /// Every integer cast is checked, so NaN, infinities or values outside the target range
@@ -35,10 +35,10 @@ public partial class ArithmeticEvaluator
             throw new ArgumentException();
         }
     }
-    private sealed partial class StringNode : EmptyValue
+    private sealed partial class StringValue : StackValue
     {
         private string text;
-        public StringNode(string a)
+        public StringValue(string a)
         {
             text=a;
         }
@@ -53,7 +53,7 @@ public partial class ArithmeticEvaluator
         }
         public override Operand Clone()
         {
-            return new StringNode(text);
+            return new StringValue(text);
         }
         public override object GetValue()
         {
@@ -97,7 +97,7 @@ public partial class ArithmeticEvaluator
         {
             int16Value=Convert.ToInt16(a);
         }
-        public override EmptyValue ToStackValue()
+        public override StackValue ToStackValue()
         {
             // Sign-extends onto the stack, so -1 stays -1.
             return new Int32Value(ToInt32());
@@ -152,7 +152,7 @@ public partial class ArithmeticEvaluator
         {
             uint16Value=Convert.ToUInt16(a);
         }
-        public override EmptyValue ToStackValue()
+        public override StackValue ToStackValue()
         {
             // Zero-extends onto the stack, so 65535 stays 65535.
             return new Int32Value(ToInt32());
@@ -207,7 +207,7 @@ public partial class ArithmeticEvaluator
             // Nonzero numbers become true. Text must parse as a Boolean, or Convert throws.
             flag=Convert.ToBoolean(a);
         }
-        public override EmptyValue ToStackValue()
+        public override StackValue ToStackValue()
         {
             return new Int32Value(ToInt32());
         }
@@ -240,7 +240,7 @@ public partial class ArithmeticEvaluator
         {
             charValue=Convert.ToChar(a);
         }
-        public override EmptyValue ToStackValue()
+        public override StackValue ToStackValue()
         {
             return new Int32Value(ToInt32());
         }
@@ -292,7 +292,7 @@ public partial class ArithmeticEvaluator
         {
             byteValue=Convert.ToByte(a);
         }
-        public override EmptyValue ToStackValue()
+        public override StackValue ToStackValue()
         {
             return new Int32Value(ToInt32());
         }
@@ -344,7 +344,7 @@ public partial class ArithmeticEvaluator
         {
             sbyteValue=Convert.ToSByte(a);
         }
-        public override EmptyValue ToStackValue()
+        public override StackValue ToStackValue()
         {
             return new Int32Value(ToInt32());
         }
@@ -398,7 +398,7 @@ public partial class ArithmeticEvaluator
         {
             uint32Value=Convert.ToUInt32(a);
         }
-        public override EmptyValue ToStackValue()
+        public override StackValue ToStackValue()
         {
             // Values above int.MaxValue wrap, so 4294967295 goes onto the stack as -1.
             return new Int32Value(ToInt32());
@@ -451,7 +451,7 @@ public partial class ArithmeticEvaluator
         {
             uint64Value=Convert.ToUInt64(a);
         }
-        public override EmptyValue ToStackValue()
+        public override StackValue ToStackValue()
         {
             // ulong values above long.MaxValue reach the stack as negative longs. For example,
             // 18446744073709551615 becomes -1.
@@ -490,7 +490,7 @@ public partial class ArithmeticEvaluator
             return uint64Value;
         }
     }
-    private sealed class ObjectValue : EmptyValue
+    private sealed class ObjectValue : StackValue
     {
         private object item;
         public ObjectValue(object a)
@@ -523,11 +523,11 @@ public partial class ArithmeticEvaluator
             return item!=null;
         }
     }
-    private sealed partial class ManagedPointer : EmptyValue
+    private sealed partial class PointerValue : StackValue
     {
         private object boxedValue;
         private Type valueType;
-        public ManagedPointer(object a,Type b)
+        public PointerValue(object a,Type b)
         {
             valueType=b;
             SetValue(a);
@@ -553,7 +553,7 @@ public partial class ArithmeticEvaluator
         }
         public override Operand Clone()
         {
-            return new ManagedPointer(boxedValue,valueType);
+            return new PointerValue(boxedValue,valueType);
         }
         public override object GetValue()
         {
@@ -629,10 +629,10 @@ public partial class ArithmeticEvaluator
         }
         private Operand innerValue;
     }
-    private sealed partial class HandleValue : EmptyValue
+    private sealed partial class StructValue : StackValue
     {
         private object value;
-        public HandleValue(object a)
+        public StructValue(object a)
         {
             value=a;
         }
@@ -643,7 +643,7 @@ public partial class ArithmeticEvaluator
         }
         public override Operand Clone()
         {
-            return new HandleValue(value);
+            return new StructValue(value);
         }
         public override object GetValue()
         {
@@ -657,7 +657,7 @@ public partial class ArithmeticEvaluator
             value=a;
         }
     }
-    private sealed class ArrayValue : EmptyValue
+    private sealed class ArrayValue : StackValue
     {
         private Array array;
         public ArrayValue(Array a)
@@ -688,7 +688,7 @@ public partial class ArithmeticEvaluator
             return array!=null;
         }
     }
-    private abstract class MemberAccessor : EmptyValue
+    private abstract class MemberAccessor : StackValue
     {
         /// <summary>
         /// Every member accessor reports a value, whatever it currently holds.
@@ -729,11 +729,11 @@ public partial class ArithmeticEvaluator
             return wrappedValue!=null;
         }
     }
-    private sealed partial class NodePair : MemberAccessor
+    private sealed partial class OperandPair : MemberAccessor
     {
         private Operand first;
         private Operand second;
-        public NodePair(Operand a,Operand b)
+        public OperandPair(Operand a,Operand b)
         {
             first=a;
             second=b;
@@ -745,7 +745,7 @@ public partial class ArithmeticEvaluator
         public override Operand Clone()
         {
             // Both pairs share first and second, so writes through a copy reach the same operands.
-            return new NodePair(first,second);
+            return new OperandPair(first,second);
         }
         public override object GetValue()
         {

@@ -2,7 +2,7 @@ using System;
 
 public partial class ArithmeticEvaluator
 {
-    private sealed partial class Int32Value : EmptyValue
+    private sealed partial class Int32Value : StackValue
     {
         private Int32 intValue;
 
@@ -18,7 +18,7 @@ public partial class ArithmeticEvaluator
         /// Under the default unchecked context the cast keeps the 32-bit pattern, so -1 becomes
         /// UInt32.MaxValue.
         /// </summary>
-        public override Operand Unwrap() { return new UInt32Value((UInt32)this.intValue); }
+        public override Operand AsUnsigned() { return new UInt32Value((UInt32)this.intValue); }
         public override Operand Clone() { return new Int32Value(this.intValue); }
         public override Object GetValue() { return this.intValue; }
         public override void SetValue(Object value) { this.intValue = Convert.ToInt32(value); }
@@ -158,7 +158,7 @@ public partial class ArithmeticEvaluator
     /// Operand holding a signed 64-bit integer; the To* methods narrow without range checks, while
     /// ConvertTo checks every range.
     /// </summary>
-    private sealed class Int64Value : EmptyValue
+    private sealed class Int64Value : StackValue
     {
         private Int64 longValue;
 
@@ -174,7 +174,7 @@ public partial class ArithmeticEvaluator
         /// Under the default unchecked context the cast keeps the 64-bit pattern, so -1 becomes
         /// UInt64.MaxValue.
         /// </summary>
-        public override Operand Unwrap() { return new UInt64Value((UInt64)this.longValue); }
+        public override Operand AsUnsigned() { return new UInt64Value((UInt64)this.longValue); }
         public override Operand Clone() { return new Int64Value(this.longValue); }
         public override Object GetValue() { return this.longValue; }
         public override void SetValue(Object value) { this.longValue = Convert.ToInt64(value); }
@@ -304,7 +304,7 @@ public partial class ArithmeticEvaluator
         }
     }
 
-    private sealed partial class Float32Value : EmptyValue
+    private sealed partial class Float32Value : StackValue
     {
         private Single floatValue;
 
@@ -422,11 +422,11 @@ public partial class ArithmeticEvaluator
         }
     }
 
-    private sealed partial class DoubleResult : EmptyValue
+    private sealed partial class DoubleValue : StackValue
     {
         private Double doubleValue;
 
-        public DoubleResult(Double value)
+        public DoubleValue(Double value)
         {
             this.doubleValue = value;
         }
@@ -434,7 +434,7 @@ public partial class ArithmeticEvaluator
         public override Type GetSystemType() { return typeof(Double); }
         public override TypeCode GetTypeCode() { return TypeCode.Double; }
 
-        public override Operand Clone() { return new DoubleResult(this.doubleValue); }
+        public override Operand Clone() { return new DoubleValue(this.doubleValue); }
         public override Object GetValue() { return this.doubleValue; }
         /// <summary>
         /// Unboxes, so the argument must be a boxed Double; a boxed Int32 throws

@@ -46,7 +46,7 @@ public partial class ArithmeticEvaluator
             case int intValue: return new Int32Value(intValue);
             case long longValue: return new Int64Value(longValue);
             case float floatValue: return new Float32Value(floatValue);
-            case double doubleValue: return new DoubleResult(doubleValue);
+            case double doubleValue: return new DoubleValue(doubleValue);
             case short shortValue: return new Int16Value(shortValue);
             case ushort ushortValue: return new UInt16Value(ushortValue);
             case bool boolValue: return new BooleanValue(boolValue);
@@ -55,10 +55,10 @@ public partial class ArithmeticEvaluator
             case sbyte sbyteValue: return new SByteValue(sbyteValue);
             case uint uintValue: return new UInt32Value(uintValue);
             case ulong ulongValue: return new UInt64Value(ulongValue);
-            case string text: return new StringNode(text);
+            case string text: return new StringValue(text);
             case Array array: return new ArrayValue(array);
-            case Pointer: return new ManagedPointer(value, typeof(void*));
-            case ValueType: return new HandleValue(value);
+            case Pointer: return new PointerValue(value, typeof(void*));
+            case ValueType: return new StructValue(value);
         }
         return new ObjectValue(value);
     }
@@ -76,7 +76,7 @@ public partial class ArithmeticEvaluator
 
     /// <summary>
     /// Subtracts after promoting both operands to one type code. In the UInt32 and UInt64 cases one
-    /// operand is cast to ManagedPointer, so those cases return a ManagedPointer.
+    /// operand is cast to PointerValue, so those cases return a PointerValue.
     /// </summary>
     private unsafe Operand Subtract(Operand left, Operand right, bool checkOverflow, bool isUnsigned)
     {
@@ -122,15 +122,15 @@ public partial class ArithmeticEvaluator
                     }
                     // The pointer operand is the one whose own type code equals the promoted one.
                     // When left differs, right supplies the pointee type, so the chosen operand
-                    // must really be a ManagedPointer or the cast throws.
-                    ManagedPointer pointer = left.GetTypeCode() != typeCode ? (ManagedPointer)right : (ManagedPointer)left;
+                    // must really be a PointerValue or the cast throws.
+                    PointerValue pointer = left.GetTypeCode() != typeCode ? (PointerValue)right : (PointerValue)left;
                     // The difference itself becomes the address. Neither operand's address is
                     // added back in.
                     IntPtr address = new IntPtr(offset);
                     // Boxing a raw pointer is why this method is unsafe. The boxed value carries
                     // the pointee type taken from the pointer operand.
                     object boxed = Pointer.Box(address.ToPointer(), pointer.GetSystemType());
-                    return new ManagedPointer(boxed, pointer.GetSystemType());
+                    return new PointerValue(boxed, pointer.GetSystemType());
                 }
             case TypeCode.Int64:
                 {
@@ -166,25 +166,25 @@ public partial class ArithmeticEvaluator
                         long rightValue = right.ToInt64();
                         offset = checkOverflow ? checked(leftValue - rightValue) : leftValue - rightValue;
                     }
-                    ManagedPointer pointer = left.GetTypeCode() != typeCode ? (ManagedPointer)right : (ManagedPointer)left;
+                    PointerValue pointer = left.GetTypeCode() != typeCode ? (PointerValue)right : (PointerValue)left;
                     // new IntPtr(long) throws OverflowException in a 32-bit process when the
                     // offset does not fit.
                     IntPtr address = new IntPtr(offset);
                     object boxed = Pointer.Box(address.ToPointer(), pointer.GetSystemType());
-                    return new ManagedPointer(boxed, pointer.GetSystemType());
+                    return new PointerValue(boxed, pointer.GetSystemType());
                 }
             case TypeCode.Single:
                 {
-                    // On the unsigned path each operand goes through Unwrap before conversion.
-                    float leftValue = (isUnsigned ? left.Unwrap() : left).ToSingle();
-                    float rightValue = (isUnsigned ? right.Unwrap() : right).ToSingle();
+                    // On the unsigned path each operand goes through AsUnsigned before conversion.
+                    float leftValue = (isUnsigned ? left.AsUnsigned() : left).ToSingle();
+                    float rightValue = (isUnsigned ? right.AsUnsigned() : right).ToSingle();
                     return new Float32Value(leftValue - rightValue);
                 }
             case TypeCode.Double:
                 {
-                    double leftValue = (isUnsigned ? left.Unwrap() : left).ToDouble();
-                    double rightValue = (isUnsigned ? right.Unwrap() : right).ToDouble();
-                    return new DoubleResult(leftValue - rightValue);
+                    double leftValue = (isUnsigned ? left.AsUnsigned() : left).ToDouble();
+                    double rightValue = (isUnsigned ? right.AsUnsigned() : right).ToDouble();
+                    return new DoubleValue(leftValue - rightValue);
                 }
         }
         // Any promoted type code without a case above is rejected here.
@@ -235,15 +235,15 @@ public partial class ArithmeticEvaluator
                 }
             case TypeCode.Single:
                 {
-                    float leftValue = (isUnsigned ? left.Unwrap() : left).ToSingle();
-                    float rightValue = (isUnsigned ? right.Unwrap() : right).ToSingle();
+                    float leftValue = (isUnsigned ? left.AsUnsigned() : left).ToSingle();
+                    float rightValue = (isUnsigned ? right.AsUnsigned() : right).ToSingle();
                     return new Float32Value(leftValue * rightValue);
                 }
             case TypeCode.Double:
                 {
-                    double leftValue = (isUnsigned ? left.Unwrap() : left).ToDouble();
-                    double rightValue = (isUnsigned ? right.Unwrap() : right).ToDouble();
-                    return new DoubleResult(leftValue * rightValue);
+                    double leftValue = (isUnsigned ? left.AsUnsigned() : left).ToDouble();
+                    double rightValue = (isUnsigned ? right.AsUnsigned() : right).ToDouble();
+                    return new DoubleValue(leftValue * rightValue);
                 }
         }
         throw new InvalidOperationException();
@@ -293,15 +293,15 @@ public partial class ArithmeticEvaluator
                 }
             case TypeCode.Single:
                 {
-                    float leftValue = (isUnsigned ? left.Unwrap() : left).ToSingle();
-                    float rightValue = (isUnsigned ? right.Unwrap() : right).ToSingle();
+                    float leftValue = (isUnsigned ? left.AsUnsigned() : left).ToSingle();
+                    float rightValue = (isUnsigned ? right.AsUnsigned() : right).ToSingle();
                     return new Float32Value(leftValue / rightValue);
                 }
             case TypeCode.Double:
                 {
-                    double leftValue = (isUnsigned ? left.Unwrap() : left).ToDouble();
-                    double rightValue = (isUnsigned ? right.Unwrap() : right).ToDouble();
-                    return new DoubleResult(leftValue / rightValue);
+                    double leftValue = (isUnsigned ? left.AsUnsigned() : left).ToDouble();
+                    double rightValue = (isUnsigned ? right.AsUnsigned() : right).ToDouble();
+                    return new DoubleValue(leftValue / rightValue);
                 }
         }
         throw new InvalidOperationException();
@@ -357,10 +357,10 @@ public partial class ArithmeticEvaluator
         /// <summary>
         /// The value as it stands on the evaluation stack, with small types widened.
         /// </summary>
-        public abstract EmptyValue ToStackValue();
+        public abstract StackValue ToStackValue();
 
         public virtual TypeCode GetTypeCode() { return Type.GetTypeCode(GetSystemType()); }
-        public virtual Operand Unwrap() { return this; }
+        public virtual Operand AsUnsigned() { return this; }
         public virtual bool HasValue() { return GetValue() != null; }
         public virtual bool ToBoolean() { throw new InvalidCastException(); }
         public virtual char ToChar() { throw new InvalidCastException(); }
@@ -383,8 +383,8 @@ public partial class ArithmeticEvaluator
     /// <summary>
     /// A value that is already in stack form.
     /// </summary>
-    private abstract class EmptyValue : Operand
+    private abstract class StackValue : Operand
     {
-        public override EmptyValue ToStackValue() { return this; }
+        public override StackValue ToStackValue() { return this; }
     }
 }
