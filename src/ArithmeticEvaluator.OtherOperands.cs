@@ -11,20 +11,20 @@ public partial class ArithmeticEvaluator
         /// the range test, so 3.9 gives 3 and -1.5 gives -1. Type codes not listed here, such as
         /// Single, Boolean or Char, throw ArgumentException.
         /// </summary>
-        public override object ConvertTo(Type a, bool b)
+        public override object ConvertTo(Type targetType, bool isUnsigned)
         {
             // IntPtr(long) throws OverflowException in a 32-bit process when the value is outside
             // the int range.
-            if(a==typeof(IntPtr))return new IntPtr(checked((long)doubleValue));
-            if(a==typeof(UIntPtr))return new UIntPtr(checked((ulong)doubleValue));
-            switch(Type.GetTypeCode(a))
+            if(targetType==typeof(IntPtr))return new IntPtr(checked((long)doubleValue));
+            if(targetType==typeof(UIntPtr))return new UIntPtr(checked((ulong)doubleValue));
+            switch(Type.GetTypeCode(targetType))
             {
-                // When b is set, the value must first fit a uint, so negatives throw even where
-                // sbyte could hold them. With b, -1.0 throws; without b it gives -1. 200.0 throws
-                // either way.
-                case TypeCode.SByte:return b?checked((sbyte)(uint)doubleValue):checked((sbyte)doubleValue);
+                // With isUnsigned the value must first fit a uint, so negatives throw even where
+                // sbyte could hold them: -1.0 throws, while without isUnsigned it gives -1. 200.0
+                // throws either way.
+                case TypeCode.SByte:return isUnsigned?checked((sbyte)(uint)doubleValue):checked((sbyte)doubleValue);
                 case TypeCode.Byte:return checked((byte)doubleValue);
-                case TypeCode.Int16:return b?checked((short)(uint)doubleValue):checked((short)doubleValue);
+                case TypeCode.Int16:return isUnsigned?checked((short)(uint)doubleValue):checked((short)doubleValue);
                 case TypeCode.UInt16:return checked((ushort)doubleValue);
                 case TypeCode.Int32:return checked((int)doubleValue);
                 case TypeCode.UInt32:return checked((uint)doubleValue);
@@ -38,9 +38,9 @@ public partial class ArithmeticEvaluator
     private sealed partial class StringValue : StackValue
     {
         private string text;
-        public StringValue(string a)
+        public StringValue(string value)
         {
-            text=a;
+            text=value;
         }
         public override Type GetSystemType()
         {
@@ -59,10 +59,10 @@ public partial class ArithmeticEvaluator
         {
             return text;
         }
-        public override void SetValue(object a)
+        public override void SetValue(object value)
         {
             // Null stays null. Any other object is stored as its Convert.ToString text.
-            text=a==null?null:Convert.ToString(a);
+            text=value==null?null:Convert.ToString(value);
         }
         public override bool ToBoolean()
         {
@@ -77,9 +77,9 @@ public partial class ArithmeticEvaluator
     private sealed partial class Int16Value : Operand
     {
         private short int16Value;
-        public Int16Value(short a)
+        public Int16Value(short value)
         {
-            int16Value=a;
+            int16Value=value;
         }
         public override Type GetSystemType()
         {
@@ -93,9 +93,9 @@ public partial class ArithmeticEvaluator
         {
             return int16Value;
         }
-        public override void SetValue(object a)
+        public override void SetValue(object value)
         {
-            int16Value=Convert.ToInt16(a);
+            int16Value=Convert.ToInt16(value);
         }
         public override StackValue ToStackValue()
         {
@@ -132,9 +132,9 @@ public partial class ArithmeticEvaluator
     private sealed class UInt16Value : Operand
     {
         private ushort uint16Value;
-        public UInt16Value(ushort a)
+        public UInt16Value(ushort value)
         {
-            uint16Value=a;
+            uint16Value=value;
         }
         public override Type GetSystemType()
         {
@@ -148,9 +148,9 @@ public partial class ArithmeticEvaluator
         {
             return uint16Value;
         }
-        public override void SetValue(object a)
+        public override void SetValue(object value)
         {
-            uint16Value=Convert.ToUInt16(a);
+            uint16Value=Convert.ToUInt16(value);
         }
         public override StackValue ToStackValue()
         {
@@ -186,9 +186,9 @@ public partial class ArithmeticEvaluator
     private sealed class BooleanValue : Operand
     {
         private bool flag;
-        public BooleanValue(bool a)
+        public BooleanValue(bool value)
         {
-            flag=a;
+            flag=value;
         }
         public override Type GetSystemType()
         {
@@ -202,10 +202,10 @@ public partial class ArithmeticEvaluator
         {
             return flag;
         }
-        public override void SetValue(object a)
+        public override void SetValue(object value)
         {
             // Nonzero numbers become true. Text must parse as a Boolean, or Convert throws.
-            flag=Convert.ToBoolean(a);
+            flag=Convert.ToBoolean(value);
         }
         public override StackValue ToStackValue()
         {
@@ -220,9 +220,9 @@ public partial class ArithmeticEvaluator
     private sealed partial class CharValue : Operand
     {
         private char charValue;
-        public CharValue(char a)
+        public CharValue(char value)
         {
-            charValue=a;
+            charValue=value;
         }
         public override Type GetSystemType()
         {
@@ -236,9 +236,9 @@ public partial class ArithmeticEvaluator
         {
             return charValue;
         }
-        public override void SetValue(object a)
+        public override void SetValue(object value)
         {
-            charValue=Convert.ToChar(a);
+            charValue=Convert.ToChar(value);
         }
         public override StackValue ToStackValue()
         {
@@ -272,9 +272,9 @@ public partial class ArithmeticEvaluator
     private sealed class ByteValue : Operand
     {
         private byte byteValue;
-        public ByteValue(byte a)
+        public ByteValue(byte value)
         {
-            byteValue=a;
+            byteValue=value;
         }
         public override Type GetSystemType()
         {
@@ -288,9 +288,9 @@ public partial class ArithmeticEvaluator
         {
             return byteValue;
         }
-        public override void SetValue(object a)
+        public override void SetValue(object value)
         {
-            byteValue=Convert.ToByte(a);
+            byteValue=Convert.ToByte(value);
         }
         public override StackValue ToStackValue()
         {
@@ -324,9 +324,9 @@ public partial class ArithmeticEvaluator
     private sealed partial class SByteValue : Operand
     {
         private sbyte sbyteValue;
-        public SByteValue(sbyte a)
+        public SByteValue(sbyte value)
         {
-            sbyteValue=a;
+            sbyteValue=value;
         }
         public override Type GetSystemType()
         {
@@ -340,9 +340,9 @@ public partial class ArithmeticEvaluator
         {
             return sbyteValue;
         }
-        public override void SetValue(object a)
+        public override void SetValue(object value)
         {
-            sbyteValue=Convert.ToSByte(a);
+            sbyteValue=Convert.ToSByte(value);
         }
         public override StackValue ToStackValue()
         {
@@ -378,9 +378,9 @@ public partial class ArithmeticEvaluator
     private sealed partial class UInt32Value : Operand
     {
         private uint uint32Value;
-        public UInt32Value(uint a)
+        public UInt32Value(uint value)
         {
-            uint32Value=a;
+            uint32Value=value;
         }
         public override Type GetSystemType()
         {
@@ -394,9 +394,9 @@ public partial class ArithmeticEvaluator
         {
             return uint32Value;
         }
-        public override void SetValue(object a)
+        public override void SetValue(object value)
         {
-            uint32Value=Convert.ToUInt32(a);
+            uint32Value=Convert.ToUInt32(value);
         }
         public override StackValue ToStackValue()
         {
@@ -431,9 +431,9 @@ public partial class ArithmeticEvaluator
     private sealed partial class UInt64Value : Operand
     {
         private ulong uint64Value;
-        public UInt64Value(ulong a)
+        public UInt64Value(ulong value)
         {
-            uint64Value=a;
+            uint64Value=value;
         }
         public override Type GetSystemType()
         {
@@ -447,9 +447,9 @@ public partial class ArithmeticEvaluator
         {
             return uint64Value;
         }
-        public override void SetValue(object a)
+        public override void SetValue(object value)
         {
-            uint64Value=Convert.ToUInt64(a);
+            uint64Value=Convert.ToUInt64(value);
         }
         public override StackValue ToStackValue()
         {
@@ -493,9 +493,9 @@ public partial class ArithmeticEvaluator
     private sealed class ObjectValue : StackValue
     {
         private object item;
-        public ObjectValue(object a)
+        public ObjectValue(object value)
         {
-            item=a;
+            item=value;
         }
         public override Type GetSystemType()
         {
@@ -514,9 +514,9 @@ public partial class ArithmeticEvaluator
         {
             return item;
         }
-        public override void SetValue(object a)
+        public override void SetValue(object value)
         {
-            item=a;
+            item=value;
         }
         public override bool ToBoolean()
         {
@@ -527,19 +527,19 @@ public partial class ArithmeticEvaluator
     {
         private object boxedValue;
         private Type valueType;
-        public PointerValue(object a,Type b)
+        public PointerValue(object value,Type type)
         {
-            valueType=b;
-            SetValue(a);
+            valueType=type;
+            SetValue(value);
         }
-        private static unsafe Operand WrapNativeValue(object a)
+        private static unsafe Operand WrapNativeValue(object value)
         {
             // A null input stands for the zero address. Any other value must be a boxed
             // System.Reflection.Pointer, or Pointer.Unbox throws.
-            IntPtr b=a==null?IntPtr.Zero:new IntPtr(Pointer.Unbox(a));
+            IntPtr address=value==null?IntPtr.Zero:new IntPtr(Pointer.Unbox(value));
             // The holder width follows the process pointer size: 4-byte pointers use Int32Value,
             // 8-byte pointers use Int64Value.
-            return IntPtr.Size==4?(Operand)new Int32Value(b.ToInt32()):new Int64Value(b.ToInt64());
+            return IntPtr.Size==4?(Operand)new Int32Value(address.ToInt32()):new Int64Value(address.ToInt64());
         }
         public override Type GetSystemType()
         {
@@ -559,12 +559,12 @@ public partial class ArithmeticEvaluator
         {
             return boxedValue;
         }
-        public override void SetValue(object a)
+        public override void SetValue(object value)
         {
-            boxedValue=a;
+            boxedValue=value;
             // innerValue is rebuilt on every write so the numeric conversions below keep matching
             // boxedValue. Assigning boxedValue alone would leave them reading the old address.
-            innerValue=WrapNativeValue(a);
+            innerValue=WrapNativeValue(value);
         }
         public override bool ToBoolean()
         {
@@ -623,18 +623,18 @@ public partial class ArithmeticEvaluator
             // Reads the address straight from boxedValue rather than through innerValue.
             return Pointer.Unbox(boxedValue);
         }
-        public override object ConvertTo(Type a, bool b)
+        public override object ConvertTo(Type targetType, bool isUnsigned)
         {
-            return innerValue.ConvertTo(a,b);
+            return innerValue.ConvertTo(targetType,isUnsigned);
         }
         private Operand innerValue;
     }
     private sealed partial class StructValue : StackValue
     {
-        private object value;
-        public StructValue(object a)
+        private object structValue;
+        public StructValue(object value)
         {
-            value=a;
+            structValue=value;
         }
         public override Type GetSystemType()
         {
@@ -643,26 +643,26 @@ public partial class ArithmeticEvaluator
         }
         public override Operand Clone()
         {
-            return new StructValue(value);
+            return new StructValue(structValue);
         }
         public override object GetValue()
         {
-            return value;
+            return structValue;
         }
-        public override void SetValue(object a)
+        public override void SetValue(object value)
         {
             // Accepts only null or a boxed value type. A reference-type argument throws
             // ArgumentException and leaves the old value in place.
-            if(a!=null&&!(a is ValueType))throw new ArgumentException();
-            value=a;
+            if(value!=null&&!(value is ValueType))throw new ArgumentException();
+            structValue=value;
         }
     }
     private sealed class ArrayValue : StackValue
     {
         private Array array;
-        public ArrayValue(Array a)
+        public ArrayValue(Array value)
         {
-            array=a;
+            array=value;
         }
         public override Type GetSystemType()
         {
@@ -678,10 +678,10 @@ public partial class ArithmeticEvaluator
         {
             return array;
         }
-        public override void SetValue(object a)
+        public override void SetValue(object value)
         {
             // null is accepted. Any other non-array throws InvalidCastException.
-            array=(Array)a;
+            array=(Array)value;
         }
         public override bool ToBoolean()
         {
@@ -701,9 +701,9 @@ public partial class ArithmeticEvaluator
     private sealed class BoxedValue : MemberAccessor
     {
         private Operand wrappedValue;
-        public BoxedValue(Operand a)
+        public BoxedValue(Operand value)
         {
-            wrappedValue=a;
+            wrappedValue=value;
         }
         public override Type GetSystemType()
         {
@@ -719,9 +719,9 @@ public partial class ArithmeticEvaluator
         {
             return wrappedValue.GetValue();
         }
-        public override void SetValue(object a)
+        public override void SetValue(object value)
         {
-            wrappedValue.SetValue(a);
+            wrappedValue.SetValue(value);
         }
         public override bool ToBoolean()
         {
@@ -733,10 +733,10 @@ public partial class ArithmeticEvaluator
     {
         private Operand first;
         private Operand second;
-        public OperandPair(Operand a,Operand b)
+        public OperandPair(Operand firstOperand,Operand secondOperand)
         {
-            first=a;
-            second=b;
+            first=firstOperand;
+            second=secondOperand;
         }
         public override Type GetSystemType()
         {
@@ -751,11 +751,11 @@ public partial class ArithmeticEvaluator
         {
             return first.GetValue();
         }
-        public override void SetValue(object a)
+        public override void SetValue(object value)
         {
             // first converts the input before second is written, so second receives the converted
             // value. If first holds a short, 3.7 becomes 4 in both.
-            first.SetValue(a);
+            first.SetValue(value);
             second.SetValue(first.GetValue());
         }
         public override bool ToBoolean()
@@ -768,10 +768,10 @@ public partial class ArithmeticEvaluator
     {
         private FieldInfo fieldInfo;
         private object target;
-        public FieldValue(FieldInfo a,object b)
+        public FieldValue(FieldInfo field,object instance)
         {
-            fieldInfo=a;
-            target=b;
+            fieldInfo=field;
+            target=instance;
         }
         public override Operand Clone()
         {
@@ -781,9 +781,9 @@ public partial class ArithmeticEvaluator
         {
             return fieldInfo.GetValue(target);
         }
-        public override void SetValue(object a)
+        public override void SetValue(object value)
         {
-            fieldInfo.SetValue(target,a);
+            fieldInfo.SetValue(target,value);
         }
         public override Type GetSystemType()
         {
