@@ -539,7 +539,7 @@ public partial class ArithmeticEvaluator
             IntPtr address=value==null?IntPtr.Zero:new IntPtr(Pointer.Unbox(value));
             // The holder width follows the process pointer size: 4-byte pointers use Int32Value,
             // 8-byte pointers use Int64Value.
-            return IntPtr.Size==4?(Operand)new Int32Value(address.ToInt32()):new Int64Value(address.ToInt64());
+            return IntPtr.Size==4?new Int32Value(address.ToInt32()):new Int64Value(address.ToInt64());
         }
         public override Type GetSystemType()
         {

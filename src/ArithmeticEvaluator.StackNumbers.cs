@@ -41,7 +41,7 @@ public partial class ArithmeticEvaluator
         /// Range-checked conversion; with isUnsigned the stored 32 bits are read as a UInt32 before
         /// converting.
         /// </summary>
-        public override Object ConvertTo(System.Type targetType, Boolean isUnsigned)
+        public override Object ConvertTo(Type targetType, Boolean isUnsigned)
         {
             if (targetType == typeof(IntPtr))
             {
@@ -57,9 +57,9 @@ public partial class ArithmeticEvaluator
                 else
                 {
                     if (isUnsigned == false)
-                        return new IntPtr((Int64)this.intValue);
+                        return new IntPtr(this.intValue);
                     else
-                        return new IntPtr((Int64)(UInt32)this.intValue);
+                        return new IntPtr((UInt32)this.intValue);
                 }
             }
             else
@@ -75,9 +75,9 @@ public partial class ArithmeticEvaluator
                     // Type.GetTypeCode gives the underlying code for an enum, so an enum target
                     // gets a plain integer back, and a null target gives TypeCode.Empty and
                     // reaches the default case.
-                    TypeCode tc = Type.GetTypeCode(targetType);
+                    TypeCode typeCode = Type.GetTypeCode(targetType);
 
-                    switch (tc)
+                    switch (typeCode)
                     {
                         case TypeCode.SByte:
 
@@ -203,12 +203,12 @@ public partial class ArithmeticEvaluator
         public override UIntPtr ToUIntPtr()
         {
             if (UIntPtr.Size == 4)
-                return new UIntPtr((UInt64)(UInt32)this.longValue);
+                return new UIntPtr((UInt32)this.longValue);
             else
                 return new UIntPtr((UInt64)this.longValue);
         }
 
-        public override Object ConvertTo(System.Type targetType, Boolean isUnsigned)
+        public override Object ConvertTo(Type targetType, Boolean isUnsigned)
         {
             if (targetType == typeof(IntPtr))
             {
@@ -229,9 +229,9 @@ public partial class ArithmeticEvaluator
                 }
                 else
                 {
-                    TypeCode tc = Type.GetTypeCode(targetType);
+                    TypeCode typeCode = Type.GetTypeCode(targetType);
 
-                    switch (tc)
+                    switch (typeCode)
                     {
                         case TypeCode.SByte:
 
@@ -357,7 +357,7 @@ public partial class ArithmeticEvaluator
         /// Float to integer truncates toward zero, and inside checked NaN, infinities and
         /// out-of-range values throw OverflowException; -0.5f to Byte gives 0, -1f throws.
         /// </summary>
-        public override Object ConvertTo(System.Type targetType, Boolean isUnsigned)
+        public override Object ConvertTo(Type targetType, Boolean isUnsigned)
         {
             if (targetType == typeof(IntPtr))
             {
@@ -372,9 +372,9 @@ public partial class ArithmeticEvaluator
                 }
                 else
                 {
-                    TypeCode tc = Type.GetTypeCode(targetType);
+                    TypeCode typeCode = Type.GetTypeCode(targetType);
 
-                    switch (tc)
+                    switch (typeCode)
                     {
                         case TypeCode.SByte:
 
